@@ -2,6 +2,8 @@ using System.Security.Cryptography;
 using System.Text;
 using OpenCvSharp;
 using OpenCvSharp.Face;
+using Point = OpenCvSharp.Point;
+using Size = OpenCvSharp.Size;
 
 namespace Normetix.FaceWake;
 

@@ -66,7 +66,7 @@ internal static class Program
 
         ApplicationConfiguration.Initialize();
 
-        string userScope = WindowsIdentity.GetCurrent().User?.Value ?? Environment.UserName;
+        string userScope = (Type.GetType("Mono.Runtime") is null ? WindowsIdentity.GetCurrent().User?.Value : null) ?? Environment.UserName;
         string mutexName = @"Local\PRINOVIO.NormetixFaceWake." + userScope;
         string showName = @"Local\PRINOVIO.NormetixFaceWake.Show." + userScope;
         string shutdownName = @"Local\PRINOVIO.NormetixFaceWake.Shutdown." + userScope;

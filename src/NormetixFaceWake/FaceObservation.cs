@@ -2,6 +2,17 @@ using OpenCvSharp;
 
 namespace Normetix.FaceWake;
 
+internal enum FaceObservationKind
+{
+    NoFace,
+    MultipleFaces,
+    TooSmall,
+    TooDark,
+    TooBright,
+    TooBlurry,
+    Accepted
+}
+
 internal sealed class FaceObservation : IDisposable
 {
     internal FaceObservation(FaceObservationKind kind, Mat? normalizedFace = null)
