@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -12,10 +13,30 @@ internal static class TestSupport
     internal static readonly string DataHome = Path.Combine(Path.GetTempPath(), "Normetix.FaceWake.Tests." + Guid.NewGuid().ToString("N"));
     private static Task? _enrolled;
 
+    private static readonly BlockingCollection<Action> UiWork = [];
+
     static TestSupport()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        // As in Program, Windows Forms starts on the thread that runs it, before OpenCV loads: under Mono
+        // its quit message goes to that thread, and GTK+ 2 (Mono's colours) cannot start after OpenCV's GTK+ 3.
+        using var started = new ManualResetEventSlim();
+        var ui = new Thread(() =>
+        {
+            ApplicationConfiguration.Initialize();
+            started.Set();
+            foreach (var work in UiWork.GetConsumingEnumerable())
+            {
+                work();
+            }
+        })
+        { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        started.Wait();
     }
+
+    internal static void RunOnUiThread(Action work) => UiWork.Add(work);
 
     internal static void UseFeed(string? feed)
     {

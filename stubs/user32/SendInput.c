@@ -6,13 +6,18 @@
 
 typedef struct
 {
-    uint32_t type;
     int32_t dx;
     int32_t dy;
     uint32_t mouse_data;
     uint32_t flags;
     uint32_t time;
     uintptr_t extra_info;
+} mouse_input_t;
+
+typedef struct
+{
+    uint32_t type;
+    mouse_input_t mi;
 } input_t;
 
 unsigned int SendInput(unsigned int count, const input_t *inputs, int size)
@@ -20,7 +25,7 @@ unsigned int SendInput(unsigned int count, const input_t *inputs, int size)
     for (unsigned int i = 0; i < count; i++)
     {
         fprintf(stderr, "SendInput: type=%u dx=%d dy=%d flags=0x%x (size %d)\n",
-                inputs[i].type, inputs[i].dx, inputs[i].dy, inputs[i].flags, size);
+                inputs[i].type, inputs[i].mi.dx, inputs[i].mi.dy, inputs[i].mi.flags, size);
     }
     fflush(stderr);
     return count;
