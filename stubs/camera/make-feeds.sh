@@ -6,7 +6,7 @@
 set -euo pipefail
 out=${1:?output directory}
 mkdir -p "$out"
-work=$(mktemp -d) && chmod 755 "$work"
+work=$(mktemp -d) && chmod 777 "$work"
 trap 'rm -rf "$work"' EXIT
 convert=/usr/bin/convert
 
