@@ -62,7 +62,7 @@ internal sealed class SettingsForm : Form
         previewPanel.Controls.Add(_previewBox);
         previewPanel.Resize += (_, _) => _previewBox.Bounds = CalculatePreviewBounds(previewPanel.ClientSize);
 
-        _cameraIndexInput.Value = Math.Max(0, Math.Min(15, settings.CameraIndex));
+        _cameraIndexInput.Value = settings.CameraIndex;
         _cameraIndexInput.ValueChanged += CameraIndexOnValueChanged;
         _zoomTrackBar.ValueChanged += (_, _) => ZoomOnChanged();
         ZoomOnChanged();
