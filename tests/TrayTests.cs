@@ -25,6 +25,9 @@ public sealed class TrayTests
     [Fact]
     public void EveryTrayItemWorks()
     {
+        TestSupport.ResetData();
+        AppPaths.EnsureDataDirectory();
+        File.WriteAllText(AppPaths.ProfilePath, "damaged");
         TestSupport.UseFeed("face.avi");
         var startupWasEnabled = StartupManager.IsEnabled;
         using var run = new TrayRun(showInitially: false);
@@ -50,7 +53,10 @@ public sealed class TrayTests
             Assert.Equal(startupWasEnabled, run.Ui(() => ((ToolStripMenuItem)run.Menu.Items[2]).Checked));
 
             run.Click(3);
-            run.Eventually(() => run.Field<ListView>(run.Form, "_diagnosticsList").Items.Count == 6, 30);
+            var diagnostics = run.Field<ListView>(run.Form, "_diagnosticsList");
+            run.Eventually(() => diagnostics.Items.Count == 6, 30);
+            // The damaged profile's state does not hide the frames that arrive.
+            Assert.Equal("\u200Fسالم", run.Ui(() => diagnostics.Items[1].Text));
 
             run.Click(5);
             Assert.True(run.Exited);
@@ -58,6 +64,7 @@ public sealed class TrayTests
         finally
         {
             StartupManager.SetEnabled(startupWasEnabled);
+            TestSupport.ResetData();
         }
     }
 
