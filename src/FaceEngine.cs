@@ -345,7 +345,7 @@ internal sealed class FaceEngine : IDisposable
         }
         for (var i = 0; i < labels.Total(); i++)
         {
-            if (labels.At<int>((int)i) != 1)
+            if (labels.At<int>(i) != 1)
             {
                 throw new InvalidDataException("The encrypted LBPH profile contains an unexpected label.");
             }

@@ -114,8 +114,7 @@ internal static class RuntimeSelfTests
                 Require(profile is not null && CryptographicOperations.FixedTimeEquals(expected, profile.SerializedModel), "Encrypted profile read-back differed.");
 
             await ProfileStore.SaveSerializedModelToPathAsync(serialized, FaceRecognizerSha256, path).ConfigureAwait(false);
-            byte[] replaced = await File.ReadAllBytesAsync(path).ConfigureAwait(false);
-            beforeRejectedWrite = replaced;
+            beforeRejectedWrite = await File.ReadAllBytesAsync(path).ConfigureAwait(false);
             await ExpectAsync<Exception>(() => ProfileStore.SaveSerializedModelToPathAsync(new string('x', 256), FaceRecognizerSha256, path)).ConfigureAwait(false);
             Require(beforeRejectedWrite.SequenceEqual(await File.ReadAllBytesAsync(path).ConfigureAwait(false)), "An invalid model replaced the existing profile.");
 
