@@ -12,6 +12,7 @@ internal sealed class FaceEngine : IDisposable
     internal const int FrameWidth = 640;
     internal const int FrameHeight = 480;
     internal const int NormalizedFaceSize = 160;
+    internal const int EnrollmentSampleCount = 12;
     internal const int MinimumFaceWidth = 140;
     internal const double RecognitionDistanceThreshold = 50.0;
     internal const double EnrollmentDistanceThreshold = 80.0;
@@ -153,7 +154,7 @@ internal sealed class FaceEngine : IDisposable
 
     internal static string TrainAndSerialize(IReadOnlyList<Mat> samples)
     {
-        if (samples.Count != 12)
+        if (samples.Count != EnrollmentSampleCount)
         {
             throw new ArgumentException("Exactly twelve enrollment samples are required.", nameof(samples));
         }
@@ -228,12 +229,12 @@ internal sealed class FaceEngine : IDisposable
 
     internal static void RunCodecSelfTest()
     {
-        var samples = new List<Mat>(12);
+        var samples = new List<Mat>(EnrollmentSampleCount);
         var serialized = string.Empty;
         byte[]? serializedBytes = null;
         try
         {
-            for (var i = 0; i < 12; i++)
+            for (var i = 0; i < EnrollmentSampleCount; i++)
             {
                 var synthetic = Mat.Zeros(NormalizedFaceSize, NormalizedFaceSize, MatType.CV_8UC1).ToMat();
                 Cv2.Rectangle(
@@ -311,11 +312,11 @@ internal sealed class FaceEngine : IDisposable
             throw new InvalidDataException("Encrypted LBPH payload has no root node.");
         }
         using var histograms = root["histograms"];
-        if (histograms is null || !histograms.IsSeq || histograms.Size != 12)
+        if (histograms is null || !histograms.IsSeq || histograms.Size != EnrollmentSampleCount)
         {
             throw new InvalidDataException("The encrypted LBPH profile has an unexpected histogram count.");
         }
-        for (var i = 0; i < 12; i++)
+        for (var i = 0; i < EnrollmentSampleCount; i++)
         {
             using var node = histograms[i];
             using var histogram = node?.ReadMat()
@@ -339,7 +340,7 @@ internal sealed class FaceEngine : IDisposable
     private static void ValidateLoadedRecognizer(LBPHFaceRecognizer recognizer)
     {
         using var labels = recognizer.GetLabels();
-        if (labels.Empty() || labels.Total() != 12 || labels.Type() != MatType.CV_32SC1)
+        if (labels.Empty() || labels.Total() != EnrollmentSampleCount || labels.Type() != MatType.CV_32SC1)
         {
             throw new InvalidDataException("The encrypted LBPH profile has an unexpected label structure.");
         }

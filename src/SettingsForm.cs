@@ -14,9 +14,9 @@ internal sealed class SettingsForm : Form
     private readonly PictureBox _previewBox = new() { SizeMode = PictureBoxSizeMode.StretchImage, BackColor = Color.Black };
     private readonly Label _zoomLabel = new() { AutoSize = true, Margin = new Padding(3, 6, 3, 3) };
     private readonly TrackBar _zoomTrackBar = new() { Minimum = 100 / ZoomStep, Maximum = 300 / ZoomStep, Value = 100 / ZoomStep, LargeChange = 1, Width = 200 };
-    private readonly NumericUpDown _cameraIndexInput = new() { Minimum = 0, Maximum = 15, Width = 60, RightToLeft = RightToLeft.No };
+    private readonly NumericUpDown _cameraIndexInput = new() { Minimum = 0, Maximum = AppSettingsStore.MaximumCameraIndex, Width = 60, RightToLeft = RightToLeft.No };
     private readonly Button _enrollButton = new() { AutoSize = true, Text = "\u200Fثبت چهره" };
-    private readonly ProgressBar _enrollProgress = new() { Maximum = RecognitionService.EnrollmentSampleCount, Width = 240, Margin = new Padding(3, 6, 3, 3) };
+    private readonly ProgressBar _enrollProgress = new() { Maximum = FaceEngine.EnrollmentSampleCount, Width = 240, Margin = new Padding(3, 6, 3, 3) };
     private readonly CheckBox _startupCheckBox = new() { AutoSize = true, Text = "\u200Fاجرا با ورود به ویندوز" };
     private readonly Button _diagnosticsButton = new() { AutoSize = true, Text = "\u200Fعیب\u200Cیابی" };
     private readonly ListView _diagnosticsList = new() { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, RightToLeftLayout = true };

@@ -81,7 +81,7 @@ public sealed class TrayTests
         run.Eventually(() => preview.Image is Bitmap image && image.GetPixel(10, 10) != unzoomed);
 
         run.Ui(() => run.Field<Button>(run.Form, "_enrollButton").PerformClick());
-        run.Eventually(() => run.Field<ProgressBar>(run.Form, "_enrollProgress").Value == RecognitionService.EnrollmentSampleCount
+        run.Eventually(() => run.Field<ProgressBar>(run.Form, "_enrollProgress").Value == FaceEngine.EnrollmentSampleCount
             && run.Field<Label>(run.Form, "_profileLabel").Text.StartsWith("\u200Fچهره ثبت شده است"), 40);
 
         run.Ui(() => run.Field<NumericUpDown>(run.Form, "_cameraIndexInput").Value = 2);

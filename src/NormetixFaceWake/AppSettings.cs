@@ -12,7 +12,7 @@ internal sealed record AppSettings
 internal static class AppSettingsStore
 {
     internal const int CurrentVersion = 1;
-    private const int MaximumCameraIndex = 15;
+    internal const int MaximumCameraIndex = 15;
 
     private static readonly JsonSerializerOptions JsonOptions = new()
     {

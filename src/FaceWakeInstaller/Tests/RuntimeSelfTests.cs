@@ -99,9 +99,9 @@ internal static class RuntimeSelfTests
         string serialized = string.Empty;
         try
         {
-            for (int index = 0; index < 12; index++)
+            for (int index = 0; index < FaceEngine.EnrollmentSampleCount; index++)
             {
-                Mat sample = Mat.Zeros(160, 160, MatType.CV_8UC1).ToMat();
+                Mat sample = Mat.Zeros(FaceEngine.NormalizedFaceSize, FaceEngine.NormalizedFaceSize, MatType.CV_8UC1).ToMat();
                 Cv2.Rectangle(sample, new OpenCvSharp.Rect(20 + index, 24, 95, 110), new Scalar(100 + index), Cv2.FILLED);
                 Cv2.Circle(sample, new OpenCvSharp.Point(58, 66), 9, Scalar.White, Cv2.FILLED);
                 samples.Add(sample);
