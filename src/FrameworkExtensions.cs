@@ -1,11 +1,11 @@
 namespace Normetix.FaceWake;
 
-// net48 lacks these four and Polyfill does not provide them.
 internal static class FrameworkExtensions
 {
     // C# 14 binds byte[].SequenceEqual to the span overload, which an await cannot hold; keep LINQ's.
     internal static bool SequenceEqual(this byte[] first, byte[] second) => Enumerable.SequenceEqual(first, second);
 
+    // net48 lacks these four and Polyfill does not provide them.
     extension(double)
     {
         internal static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);

@@ -110,7 +110,7 @@ internal static class RuntimeSelfTests
             serialized = FaceEngine.TrainAndSerialize(samples);
             expected = Encoding.UTF8.GetBytes(serialized);
             await ProfileStore.SaveSerializedModelToPathAsync(serialized, FaceRecognizerSha256, path).ConfigureAwait(false);
-            using (DecryptedLbphProfile profile = ProfileStore.LoadFromPath(FaceRecognizerSha256, path))
+            using (DecryptedLbphProfile? profile = ProfileStore.LoadFromPath(FaceRecognizerSha256, path))
                 Require(profile is not null && CryptographicOperations.FixedTimeEquals(expected, profile.SerializedModel), "Encrypted profile read-back differed.");
 
             await ProfileStore.SaveSerializedModelToPathAsync(serialized, FaceRecognizerSha256, path).ConfigureAwait(false);
